@@ -468,7 +468,7 @@ public sealed class Launcher : Form {
     void Run(string script, params string[] args) {
         // Only one script runs at a time; job is the single running process.
         if(job!=null) { MessageBox.Show(this,"Wait for the current operation to finish.","ReDUB"); return; }
-        var info=new ProcessStartInfo { FileName=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell\\v1.0\\powershell.exe"), WorkingDirectory=root, UseShellExecute=false, CreateNoWindow=true, RedirectStandardOutput=true, RedirectStandardError=true };
+        var info=new ProcessStartInfo { FileName=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"WindowsPowerShell/v1.0/powershell.exe"), WorkingDirectory=root, UseShellExecute=false, CreateNoWindow=true, RedirectStandardOutput=true, RedirectStandardError=true };
         info.Arguments="-NoLogo -NoProfile -ExecutionPolicy Bypass -File "+Quote(PathAt(script)); foreach(string a in args) info.Arguments+=" "+Quote(a);
         // Shows the Support page so build output is visible, except for the game start script.
         if(script!=".portable/Start.ps1") ShowSupport();
@@ -518,7 +518,7 @@ public sealed class Launcher : Form {
         SaveLauncherValue(root,"Renderer",renderer);
     }
     public static string RendererDist(string root) {
-        return Path.Combine(root,Renderer(root)=="vulkan"?"work-remix\\build-windows-vulkan-experimental\\dist":"work-remix\\build-windows-x86_64\\dist");
+        return Path.Combine(root,Renderer(root)=="vulkan"?"work-remix/build-windows-vulkan-experimental/dist":"work-remix/build-windows-x86_64/dist");
     }
     /// <summary>
     /// Bypass needs a ready install and no Shift; "--launcher" always wins, while "--play" bypasses
@@ -542,7 +542,7 @@ public sealed class Launcher : Form {
         string dist=RendererDist(root);
         bool ready=File.Exists(Path.Combine(dist,"mcdub3remix.exe")) &&
             File.Exists(Path.Combine(dist,"SDL2.dll")) &&
-            File.Exists(Path.Combine(root,"game-remix\\default.xbe"));
+            File.Exists(Path.Combine(root,"game-remix/default.xbe"));
         // Vulkan with DLSS also needs both DLSS libraries in the renderer folder.
         if(ready && Renderer(root)=="vulkan" && DlssMode(root)!="Off")
             ready=File.Exists(Path.Combine(dist,"redub_dlss.dll")) &&
@@ -552,12 +552,12 @@ public sealed class Launcher : Form {
     public static ProcessStartInfo LaunchInfo(string root) {
         string dist=RendererDist(root);
         if(Renderer(root)=="vulkan") {
-            string arguments="-NoProfile -ExecutionPolicy Bypass -File "+Quote(Path.Combine(root,".portable\\Start-Vulkan-Experiment.ps1"))+
+            string arguments="-NoProfile -ExecutionPolicy Bypass -File "+Quote(Path.Combine(root,".portable/Start-Vulkan-Experiment.ps1"))+
                 " -DlssMode "+DlssMode(root);
             // -PresentScene is passed only together with an active DLSS mode.
             if(DlssMode(root)!="Off") arguments+=" -PresentScene";
             return new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
-                "WindowsPowerShell\\v1.0\\powershell.exe"),arguments)
+                "WindowsPowerShell/v1.0/powershell.exe"),arguments)
             { WorkingDirectory=root,UseShellExecute=false,CreateNoWindow=true };
         }
         return new ProcessStartInfo(Path.Combine(dist,"mcdub3remix.exe"))
@@ -573,7 +573,7 @@ public sealed class Launcher : Form {
         Process.Start(LaunchInfo(root));
     }
     public static bool IsSourceRoot(string path) {
-        return Directory.Exists(path) && File.Exists(Path.Combine(path,".portable\\Build.ps1")) &&
+        return Directory.Exists(path) && File.Exists(Path.Combine(path,".portable/Build.ps1")) &&
             File.Exists(Path.Combine(path,"CMakeLists.txt"));
     }
     static string Sha256(string path) {
@@ -665,9 +665,9 @@ public sealed class Launcher : Form {
         // codes 2 and 3.
         if(args.Length>0 && args[0]=="--self-test") {
             if(Quote("D:\\folder with spaces\\") != "\"D:\\folder with spaces\\\\\"") Environment.Exit(2);
-            if(!File.Exists(Path.Combine(root,".portable\\Build.ps1"))) Environment.Exit(3);
-            Directory.CreateDirectory(Path.Combine(root,"work-remix\\logs"));
-            File.WriteAllText(Path.Combine(root,"work-remix\\logs\\launcher-self-test.log"),
+            if(!File.Exists(Path.Combine(root,".portable/Build.ps1"))) Environment.Exit(3);
+            Directory.CreateDirectory(Path.Combine(root,"work-remix/logs"));
+            File.WriteAllText(Path.Combine(root,"work-remix/logs/launcher-self-test.log"),
                 "PASS: relative project discovery and Windows argument quoting");
             return;
         }
