@@ -336,8 +336,8 @@ public sealed class Launcher : Form {
                 if(GameRunning()){MessageBox.Show(this,"Save and close the game before changing DLSS mode.","Game is running");return;}
                 // Wraps around the three DLSS modes in either direction, e.g. stepping left from
                 // Quality gives Performance.
-                modeIndex=(modeIndex+delta+modes.Length)%modes.Length;
-                SetDlssMode(root,modes[modeIndex]);
+                int next=(modeIndex+delta+modes.Length)%modes.Length;
+                SetDlssMode(root,modes[next]); modeIndex=next;
                 modeValue.Text=modes[modeIndex]; UpdateStatus();
             }catch(Exception ex){MessageBox.Show(this,ex.Message,"Could not save DLSS mode");}
         };

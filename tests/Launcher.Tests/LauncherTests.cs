@@ -120,6 +120,18 @@ public class LauncherTests {
         Launcher.SetRenderer(root, "opengl");
         Assert.False(Launcher.InstallationReady(root));
         Assert.EndsWith("work-remix/build-windows-x86_64/dist/mcdub3remix.exe", Launcher.LaunchInfo(root).FileName);
+
+        Launcher.SetRenderer(root, "vulkan"); Launcher.SetDlssMode(root, "Quality");
+        using (var form = Shown(root))
+        using (var closeErrorBox = new System.Windows.Forms.Timer { Interval = 200 }) {
+            Click(form, "Settings", "Graphics");
+            Directory.CreateDirectory(preferences + ".tmp");
+            closeErrorBox.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) box.Close(); };
+            closeErrorBox.Start(); Click(form, "›"); closeErrorBox.Stop();
+            Directory.Delete(preferences + ".tmp");
+            Click(form, "›");
+            Assert.Equal("Balanced", Launcher.DlssMode(root));
+        }
     }
 
     [Fact]
