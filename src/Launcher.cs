@@ -373,7 +373,7 @@ public sealed class Launcher : Form {
                 int next=(ix+delta+vals.Length)%vals.Length;
                 // The index only advances after the save succeeds, so a failed write leaves the
                 // displayed value unchanged.
-                SavePreference(key,vals[next]); ix=next; value.Text=labels[ix];
+                SaveSetting(key,vals[next]); ix=next; value.Text=labels[ix];
                 // Presets rewrite other keys and the wheel toggle shows or hides the wheel rows,
                 // so the page is rebuilt to reflect them.
                 if(key=="MC3_GRAPHICS_PRESET") ShowSettings(category);
@@ -396,7 +396,7 @@ public sealed class Launcher : Form {
         foreach(string line in File.ReadAllLines(SettingsPath())) { string t=line.Trim(); if(t.StartsWith(key+"=",StringComparison.Ordinal)) return t.Substring(key.Length+1).Trim(); }
         return fallback;
     }
-    public void SavePreference(string key,string value) {
+    public void SaveSetting(string key,string value) {
         string p=SettingsPath();
         if(!File.Exists(p)) throw new IOException("Install the game before saving settings.");
         var edits=new Dictionary<string,string>(); edits[key]=value;

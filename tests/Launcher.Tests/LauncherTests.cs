@@ -81,15 +81,15 @@ public class LauncherTests {
     }
 
     [Fact]
-    public void SavePreferenceKeepsPresetsAndLinkedKeysInStep() {
+    public void SaveSettingKeepsPresetsAndLinkedKeysInStep() {
         string root = Unpacked(), settings = Path.Combine(root, "work-remix/build-windows-x86_64/dist/mcdub3remix_env.txt");
         using (var form = new Launcher(root)) {
-            Assert.Equal("Install the game before saving settings.", Assert.Throws<IOException>(() => form.SavePreference("MC3_GAMMA", "1.2")).Message);
+            Assert.Equal("Install the game before saving settings.", Assert.Throws<IOException>(() => form.SaveSetting("MC3_GAMMA", "1.2")).Message);
             Directory.CreateDirectory(Path.GetDirectoryName(settings));
             File.WriteAllLines(settings, new[] { "RECOMP_GL_SCALE=5", "MC3_GAMMA=1" });
-            form.SavePreference("MC3_GRAPHICS_PRESET", "1");
+            form.SaveSetting("MC3_GRAPHICS_PRESET", "1");
             Assert.Equal(new[] { "MC3_GAMMA=1", "MC3_GRAPHICS_PRESET=1", "RECOMP_GL_SCALE=1.5", "RECOMP_GL_FXAA=1", "RECOMP_GL_ANISO=4", "RECOMP_GL_SHARPEN=0.25", "RECOMP_GL_VSYNC=0" }, File.ReadAllLines(settings));
-            form.SavePreference("RECOMP_GL_ANISO", "16");
+            form.SaveSetting("RECOMP_GL_ANISO", "16");
             Assert.Equal("0", form.ReadSetting("MC3_GRAPHICS_PRESET", null));
             Assert.Equal("16", form.ReadSetting("RECOMP_GL_ANISO", null));
             Assert.Equal(new[] { "RECOMP_GL_SCALE=5", "MC3_GAMMA=1" }, File.ReadAllLines(settings + ".launcher-backup"));
