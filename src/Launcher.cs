@@ -164,9 +164,9 @@ public sealed class Launcher : Form {
         var right = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, BackColor = Bg }; body.Controls.Add(right,1,0);
         play.Text = Ready()?"▶   Play":"↓   Install"; play.SetBounds(0,22,288,58); right.Controls.Add(play);
         ButtonAt(right,"Verify setup",0,92,140,delegate{ Run(".portable/Build.ps1","-Mode","Doctor"); });
-        var repair = ButtonAt(right,"Repair",148,92,140,delegate{ ShowInstall(); });
-        var folder = ButtonAt(right,"Game folder",0,146,140,delegate{ Open(RendererDist(root)); });
-        var shortcut = ButtonAt(right,"Add shortcut",148,146,140,delegate{ Run(".portable/Build-Launcher.ps1","-ShortcutsOnly"); });
+        ButtonAt(right,"Repair",148,92,140,delegate{ ShowInstall(); });
+        ButtonAt(right,"Game folder",0,146,140,delegate{ Open(RendererDist(root)); });
+        ButtonAt(right,"Add shortcut",148,146,140,delegate{ Run(".portable/Build-Launcher.ps1","-ShortcutsOnly"); });
         UpdateStatus();
     }
     void ShowInstall() {
