@@ -501,7 +501,7 @@ public sealed class Launcher : Form {
     static void SaveLauncherValue(string root,string key,string value) {
         string p=PreferencesPath(root); Directory.CreateDirectory(Path.GetDirectoryName(p));
         // Removes every earlier line for the key before appending, keeping one entry per key.
-        var lines=File.Exists(p)?File.ReadAllLines(p).Where(line=>!line.TrimStart().StartsWith(key+"=",StringComparison.OrdinalIgnoreCase)).ToList():new System.Collections.Generic.List<string>();
+        var lines=File.Exists(p)?File.ReadAllLines(p).Where(line=>!line.TrimStart().StartsWith(key+"=",StringComparison.OrdinalIgnoreCase)).ToList():new List<string>();
         lines.Add(key+"="+value);
         string temp=p+".tmp"; File.WriteAllLines(temp,lines,new UTF8Encoding(false));
         // File.Replace needs an existing target, so the first save moves the temp file in instead.
