@@ -20,7 +20,7 @@ public sealed class Launcher : Form {
     readonly RichTextBox log = new RichTextBox();
     readonly RedubButton play = new RedubButton { Primary = true }; readonly ProgressBar progress = new ProgressBar();
     readonly Timer refresh = new Timer();
-    Process job; string page = "Game"; readonly Panel content = new Panel();
+    Process job; readonly Panel content = new Panel();
     readonly List<RedubButton> navigation = new List<RedubButton>();
     string category = "Display";
     bool advancedWheelSettings;
@@ -106,7 +106,6 @@ public sealed class Launcher : Form {
     /// they survive every page switch.
     /// </summary>
     void Page(string name) {
-        page = name;
         if (play.Parent != null) play.Parent.Controls.Remove(play);
         if (source.Parent != null) source.Parent.Controls.Remove(source);
         if (log.Parent != null) log.Parent.Controls.Remove(log);
